@@ -41,7 +41,7 @@ public static class SimpleResponseReflection {
     // The empty array means the descriptor depends on no other proto files.
     descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
         new pbr::FileDescriptor[] { },
-        new pbr::GeneratedClrTypeInfo(new[] {typeof(global::ResultCodes), }, null, new pbr::GeneratedClrTypeInfo[] {
+        new pbr::GeneratedClrTypeInfo(new[] {typeof(global::KNX_Middleware.ResultCodes), }, null, new pbr::GeneratedClrTypeInfo[] {
           new pbr::GeneratedClrTypeInfo(typeof(global::SimpleResponse), global::SimpleResponse.Parser, new[]{ "RequestId", "ResultCode" }, null, null, null, null)
         }));
   }
@@ -106,10 +106,10 @@ public sealed class SimpleResponse : pb::IMessage<SimpleResponse>, pb::IBufferMe
   }
 
   public const int ResultCodeFieldNumber = 2;
-  private global::ResultCodes resultCode_;
+  private global::KNX_Middleware.ResultCodes resultCode_;
   [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
   [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
-  public global::ResultCodes ResultCode {
+  public global::KNX_Middleware.ResultCodes ResultCode {
     get { return resultCode_; }
     set {
       resultCode_ = value;
@@ -143,7 +143,7 @@ public sealed class SimpleResponse : pb::IMessage<SimpleResponse>, pb::IBufferMe
     // Fields at their default are left out of the hash, matching how they are left out of the wire
     // form, so equal messages hash the same.
     if (RequestId != 0UL) hash ^= RequestId.GetHashCode();
-    if (ResultCode != global::ResultCodes.ResultOk) hash ^= ResultCode.GetHashCode();
+    if (ResultCode != global::KNX_Middleware.ResultCodes.ResultcodeOk) hash ^= ResultCode.GetHashCode();
     if (_unknownFields != null) {
       hash ^= _unknownFields.GetHashCode();
     }
@@ -171,7 +171,7 @@ public sealed class SimpleResponse : pb::IMessage<SimpleResponse>, pb::IBufferMe
       output.WriteRawTag(8);
       output.WriteUInt64(RequestId);
     }
-    if (ResultCode != global::ResultCodes.ResultOk) {
+    if (ResultCode != global::KNX_Middleware.ResultCodes.ResultcodeOk) {
       // Tag 16 is (2 << 3) | 0, meaning field 2 as a varint. ResultOk is treated as the default
       // and never written.
       output.WriteRawTag(16);
@@ -191,7 +191,7 @@ public sealed class SimpleResponse : pb::IMessage<SimpleResponse>, pb::IBufferMe
       // the field adds 3 bytes.
       size += 1 + pb::CodedOutputStream.ComputeUInt64Size(RequestId);
     }
-    if (ResultCode != global::ResultCodes.ResultOk) {
+    if (ResultCode != global::KNX_Middleware.ResultCodes.ResultcodeOk) {
       size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) ResultCode);
     }
     if (_unknownFields != null) {
@@ -211,7 +211,7 @@ public sealed class SimpleResponse : pb::IMessage<SimpleResponse>, pb::IBufferMe
     if (other.RequestId != 0UL) {
       RequestId = other.RequestId;
     }
-    if (other.ResultCode != global::ResultCodes.ResultOk) {
+    if (other.ResultCode != global::KNX_Middleware.ResultCodes.ResultcodeOk) {
       ResultCode = other.ResultCode;
     }
     _unknownFields = pb::UnknownFieldSet.MergeFrom(_unknownFields, other._unknownFields);
@@ -242,7 +242,7 @@ public sealed class SimpleResponse : pb::IMessage<SimpleResponse>, pb::IBufferMe
           case 16: {
             // The raw integer is cast straight to ResultCodes, so an enum number outside the known
             // names is kept as that number and not rejected.
-            ResultCode = (global::ResultCodes) input.ReadEnum();
+            ResultCode = (global::KNX_Middleware.ResultCodes) input.ReadEnum();
             break;
           }
       }

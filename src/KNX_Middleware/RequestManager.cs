@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
-using KNX_Middleware.Protobuf;
 using Knx.Falcon;
 using log4net;
 
