@@ -900,6 +900,7 @@ namespace KNX_Middleware
                             {
                                 if (sn != null)
                                 {
+                                    ret[j] = new IndividualAddressAndSerialNumber();
                                     ret[j].individualAddress = sn.Address;
                                     ret[j].serialNumber = sn.Data;
                                     j++;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Diagnostics;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Runtime.Loader;
 using System.Security.Cryptography;
 using System.Threading;
@@ -115,6 +116,7 @@ namespace KNX_Middleware
 
         Process knxdProcess;            //knxd process we have spawn
         Process knxdWatchdogProcess;    //knxd watchdog process we have spawn
+        PosixSignalRegistration sigtermRegistration;
 
 
         /// <summary>
@@ -128,6 +130,8 @@ namespace KNX_Middleware
             // Registered before anything is started so that process unload always stops the
             // threads, the watchdog and knxd.
             AssemblyLoadContext.Default.Unloading += Default_Unloading;
+            // Since .NET 10 the runtime no longer exits gracefully on SIGTERM; exiting here raises Unloading.
+            sigtermRegistration = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => Environment.Exit(0));
             // A failed unlock is logged but does not abort startup; the service keeps running with
             // reduced SDK functionality.
             if (!KnxBus.Unlock(manufacturerId,

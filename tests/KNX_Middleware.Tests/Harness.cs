@@ -123,12 +123,7 @@ namespace KNX_Middleware.Tests
             {
                 Harness.Terminate(Process);
             }
-            bool ended = Process.WaitForExit(milliseconds);
-            if (ended)
-            {
-                Process.WaitForExit();
-            }
-            return ended;
+            return Process.WaitForExit(milliseconds);
         }
 
         public void Dispose()

@@ -36,8 +36,8 @@ namespace KNX_Middleware.Tests
 
             Assert.True(service.Program.Stop(), service.Program.Output);
 
+            Assert.True(service.Program.WaitFor("Falcon KNX Driver END", 5000), service.Program.Output);
             Assert.Contains("thread joined", service.Program.Output);
-            Assert.Contains("Falcon KNX Driver END", service.Program.Output);
             Assert.Empty(Run("pgrep", "-f watchdog_knxd.sh").Trim());
             Assert.Empty(Run("pgrep", "-x knxd").Trim());
         }
