@@ -4,6 +4,8 @@
 # stopped (Program's StopKNXD only stops knxd).
 pidfile=/var/run/knxd.pid
 cmd=()
+# knxd writes its pid file once it runs as a daemon: wait for it, so its command line is known.
+until [ -s "$pidfile" ] && [ -r "/proc/$(cat "$pidfile")/cmdline" ]; do sleep 0.2; done
 while true; do
     pid=$(cat "$pidfile" 2>/dev/null)
     if [ -n "$pid" ] && [ -r "/proc/$pid/cmdline" ]; then

@@ -7,6 +7,9 @@ namespace KNX_Middleware.Tests
     /// <summary>Starting and ending the program as a user does.</summary>
     public class StartTests
     {
+        private static ResultCodes GroupRead() =>
+            Ask(new RequestTelegram { RequestType = AcpiTypes.ApciValueRead, GroupAddress = Group("1/2/3") }, SimpleResponse.Parser).ResultCode;
+
         [Fact]
         public void HelpShowsTheUsageWithItsFourExamples()
         {
@@ -48,11 +51,13 @@ namespace KNX_Middleware.Tests
             using TpuartService service = new TpuartService();
 
             Run("/etc/init.d/knxd", "stop");
-            Assert.True(Until(() => Run("pgrep", "-x knxd").Trim().Length > 0, 20000), "the watchdog did not start knxd again");
+            Assert.True(Until(() => Run("pgrep", "-x knxd").Trim().Length > 0, 20000), "the watchdog did not start knxd again: " + Run("ps", "-ef") + service.Program.Output);
+            Assert.True(Until(() => GroupRead() == ResultCodes.ResultcodeOk, 60000), service.Program.Output);
 
             Run("pkill", "-f watchdog_knxd.sh");
             Run("/etc/init.d/knxd", "stop");
-            Assert.True(service.Program.WaitFor("Knxd service restart required", 90000), service.Program.Output);
+            GroupRead();
+            Assert.True(service.Program.WaitFor("Knxd service restart required", 60000), service.Program.Output);
         }
     }
 }

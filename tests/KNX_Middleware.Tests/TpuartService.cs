@@ -14,7 +14,7 @@ namespace KNX_Middleware.Tests
 
         public TpuartService() : this("") { }
 
-        public TpuartService(string extraArguments)
+        internal TpuartService(string extraArguments)
         {
             Assert.True(Harness.Until(() => File.Exists("/dev/obrevioKNX"), 5000), Bus.Output);
             Program = Harness.StartProgram("-c tpuarts -l 1.1.1 -D Test " + extraArguments);

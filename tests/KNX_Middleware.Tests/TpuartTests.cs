@@ -55,8 +55,8 @@ namespace KNX_Middleware.Tests
 
             Assert.Equal(ResultCodes.ResultcodeOk, GroupRequest(AcpiTypes.ApciValueWrite, "1/2/5", 1, 1, "1").ResultCode);
             Assert.Equal("01", Convert.ToHexString(Seen(monitor, AcpiTypes.ApciValueWrite, "1/2/5").RawPayload.ToByteArray()));
-            Assert.Equal(ResultCodes.ResultcodeOk, GroupRequest(AcpiTypes.ApciValueWrite, "1/2/5", 99, 0, "0A0B0C").ResultCode);
-            Assert.Equal("0A0B0C", Convert.ToHexString(Seen(monitor, AcpiTypes.ApciValueWrite, "1/2/5").RawPayload.ToByteArray()));
+            Assert.Equal(ResultCodes.ResultcodeOk, GroupRequest(AcpiTypes.ApciValueWrite, "1/2/8", 99, 0, "0A0B0C").ResultCode);
+            Assert.Equal("0A0B0C", Convert.ToHexString(Seen(monitor, AcpiTypes.ApciValueWrite, "1/2/8").RawPayload.ToByteArray()));
 
             Assert.Equal(ResultCodes.ResultcodeBadParameter, GroupRequest(AcpiTypes.ApciValueWrite, "1/2/5", 9, 1, "abc").ResultCode);
         }
@@ -106,7 +106,7 @@ namespace KNX_Middleware.Tests
             control.PropertyID = 5;
             control.Value = "01";
             Assert.Equal(ResultCodes.ResultcodeOk, Simple(control).ResultCode);
-            Assert.Contains("Property control write ended with status", service.Program.Output);
+            Assert.True(service.Program.WaitFor("Property control write ended with status 2", 5000), service.Program.Output);
         }
 
         [Fact]
