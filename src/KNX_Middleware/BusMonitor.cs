@@ -122,10 +122,9 @@ namespace KNX_Middleware
         {
             if (busManager != null)
             {
-                // GroupValueCallBack is registered for both read requests and value telegrams, so
-                // both kinds are forwarded to clients the same way.
+                // GroupValueCallBack is registered once: the group value event carries read requests
+                // and value telegrams alike, so both kinds are forwarded to clients the same way.
                 busManager.AddBlockForStateChangedEvent(ConnectionStateCallback);
-                busManager.AddBlockForGroupValueReadReceivedEvent(GroupValueCallBack);
                 busManager.AddBlockForGroupValueReceivedEvent(GroupValueCallBack);
             }
         }
@@ -135,7 +134,6 @@ namespace KNX_Middleware
             if (busManager != null)
             {
                 busManager.DeleteBlockForStateChangedEvent(ConnectionStateCallback);
-                busManager.DeleteBlockForGroupValueReadReceivedEvent(GroupValueCallBack);
                 busManager.DeleteBlockForGroupValueReceivedEvent(GroupValueCallBack);
             }
         }

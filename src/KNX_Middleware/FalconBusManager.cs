@@ -526,7 +526,7 @@ namespace KNX_Middleware
                     }
                     catch (Exception ex)
                     {
-                        log.Error("Error sending PropertyValueRead to address " + individualAddress.ToString() + " <OI: " + objectIndex + " - PID: " + propertyID + " - SI: " + index + " - NOE: " + numberOfElements + " - DataType: " + propertyDescription.PropertyDataType + ">: " + ex.HResult + " " + ex.Message + "\nStack trace: \n" + ex.StackTrace);
+                        log.Error("Error sending PropertyValueRead to address " + individualAddress.ToString() + " <OI: " + objectIndex + " - PID: " + propertyID + " - SI: " + index + " - NOE: " + numberOfElements + " - DataType: " + propertyDescription?.PropertyDataType + ">: " + ex.HResult + " " + ex.Message + "\nStack trace: \n" + ex.StackTrace);
                         ret = null;
                     }
                 } else {
@@ -541,7 +541,7 @@ namespace KNX_Middleware
                     }
                     catch (Exception ex)
                     {
-                        log.Error("Error sending PropertyValueRead to address " + individualAddress.ToString() + " <OI: " + objectIndex + " - PID: " + propertyID + " - SI: " + index + " - NOE: " + numberOfElements + " - DataType: " + propertyDescription.PropertyDataType + ">: " + ex.HResult + " " + ex.Message + "\nStack trace: \n" + ex.StackTrace);
+                        log.Error("Error sending PropertyValueRead to address " + individualAddress.ToString() + " <OI: " + objectIndex + " - PID: " + propertyID + " - SI: " + index + " - NOE: " + numberOfElements + " - DataType: " + propertyDescription?.PropertyDataType + ">: " + ex.HResult + " " + ex.Message + "\nStack trace: \n" + ex.StackTrace);
                         ret = null;
                     }
                 }
@@ -604,7 +604,7 @@ namespace KNX_Middleware
                     }
                     catch (Exception ex)
                     {
-                        log.Error("Error sending PropertyValuewrite to address " + individualAddress.ToString() + " <OI: " + objectIndex + " - PID: " + propertyID + " - SI: " + index + " - NOE: " + numberOfElements + " - DataType: " + propertyDescription.PropertyDataType + ">: " + ex.HResult + " " + ex.Message + "\nStack trace: \n" + ex.StackTrace);
+                        log.Error("Error sending PropertyValuewrite to address " + individualAddress.ToString() + " <OI: " + objectIndex + " - PID: " + propertyID + " - SI: " + index + " - NOE: " + numberOfElements + " - DataType: " + propertyDescription?.PropertyDataType + ">: " + ex.HResult + " " + ex.Message + "\nStack trace: \n" + ex.StackTrace);
                         ret = false;
                     }
                 } else {
@@ -616,7 +616,7 @@ namespace KNX_Middleware
                     }
                     catch (Exception ex)
                     {
-                        log.Error("Error sending PropertyValuewrite to address " + individualAddress.ToString() + " <OI: " + objectIndex + " - PID: " + propertyID + " - SI: " + index + " - NOE: " + numberOfElements + " - DataType: " + propertyDescription.PropertyDataType + ">: " + ex.HResult + " " + ex.Message + "\nStack trace: \n" + ex.StackTrace);
+                        log.Error("Error sending PropertyValuewrite to address " + individualAddress.ToString() + " <OI: " + objectIndex + " - PID: " + propertyID + " - SI: " + index + " - NOE: " + numberOfElements + " - DataType: " + propertyDescription?.PropertyDataType + ">: " + ex.HResult + " " + ex.Message + "\nStack trace: \n" + ex.StackTrace);
                         ret = false;
                     }
                 }

@@ -104,8 +104,8 @@ namespace KNX_Middleware
         /// </summary>
         EventWaitHandle startedEvent;   //signaled by request manager when it has joined the network and got its own individual address
         /// <summary>
-        /// Auto reset: each Set releases exactly one waiting thread, which is why StopThreads sets
-        /// it twice.
+        /// Manual reset: one Set stays set until StopThreads resets it, so both threads see it
+        /// whether or not they are waiting at that moment.
         /// </summary>
         EventWaitHandle killEvent;      //signaled by us to make sure all the threads leave
         /// <summary>
@@ -205,7 +205,7 @@ namespace KNX_Middleware
                 // All three handles are created before StartThreads, because the worker threads
                 // receive them through connectionParameters.
                 startedEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
-                killEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
+                killEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
                 restartKnxd = new EventWaitHandle(false, EventResetMode.AutoReset);
                 connectionParameters.connectedEvent = startedEvent;
                 connectionParameters.killEvent = killEvent;
@@ -321,15 +321,12 @@ namespace KNX_Middleware
             try
             {
                 log.Info("sending messages to thread to kill themselves");
-                killEvent.Set();    //both busthread and request threads are waiting for this event to get out from their Listen loops, so we need to signal on two occassions that we want to exit
-
-                killEvent.Set();
+                killEvent.Set();    //both busthread and request threads are waiting for this event to get out from their Listen loops; it stays set until both have left
                 log.Info("waiting for the threads to join");
                 requestManagerThread.Join();
                 busMonitorThread.Join();
                 log.Info("thread joined");
-                // Clears any pending signal left over in case a thread had already exited, so a
-                // restart does not kill new threads at once.
+                // Clears the signal, so a restart does not kill new threads at once.
                 killEvent.Reset();
             }
             catch (Exception ex)

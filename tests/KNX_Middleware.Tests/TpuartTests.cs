@@ -82,11 +82,23 @@ namespace KNX_Middleware.Tests
             Assert.Equal("021B03", Convert.ToHexString(telegram.RawPayload.ToByteArray()));
             Assert.NotEqual(0u, telegram.SourceAddress);
             Assert.Equal(TcpiTypes.TpciUdt, telegram.Tcpi);
+
+            // The telegram arrives once: the next frame for 1/2/7 is the next write.
+            Run("knxtool", "groupwrite local:/tmp/eib 1/2/7 04");
+            Assert.Equal("04", Convert.ToHexString(Seen(monitor, AcpiTypes.ApciValueWrite, "1/2/7").RawPayload.ToByteArray()));
         }
 
         [Fact]
         public void PropertyWriteThenReadGivesTheNewValue()
         {
+            // No device at 1.1.28: both are answered with an error, and the service goes on.
+            RequestTelegram absent = Request(AcpiTypes.ApciPropertyWrite, "1.1.28");
+            absent.PropertyID = 201;
+            absent.Value = "1234";
+            Assert.Equal(ResultCodes.ResultcodeUnknownError, Simple(absent).ResultCode);
+            absent.RequestType = AcpiTypes.ApciPropertyRead;
+            Assert.Equal(ResultCodes.ResultcodeUnknownError, Ask(absent, ByteResponse.Parser).SimpleResponse.ResultCode);
+
             RequestTelegram write = Request(AcpiTypes.ApciPropertyWrite);
             write.PropertyID = 201;
             write.StartIndex = 1;
