@@ -10,7 +10,7 @@ namespace Knx.Falcon.Configuration
     {
         internal string HostAddress { get; }
         internal ushort IpPort { get; }
-        /// <summary>Kept for the callers; the replacement does not reconnect by itself (the callers reconnect on state changes).</summary>
+        /// <summary>When set, KnxBus opens a lost link again itself before it reports the loss.</summary>
         public bool AutoReconnect { get; set; }
 
         public IpTunnelingConnectorParameters(string ip, ushort port)
@@ -27,7 +27,7 @@ namespace Knx.Falcon.Configuration
     {
         internal IPAddress MulticastAddress { get; }
         internal IndividualAddress IndividualAddress { get; }
-        /// <summary>Kept for the callers; the replacement does not reconnect by itself.</summary>
+        /// <summary>When set, KnxBus opens a lost link again itself before it reports the loss.</summary>
         public bool AutoReconnect { get; set; }
 
         public IpRoutingConnectorParameters(IPAddress multicastAddress, IndividualAddress individualAddress)
