@@ -37,7 +37,7 @@ namespace KNX_Middleware
         private List<Socket> clientList;
         /// <summary>
         /// Guards clientList between the accept callback, which adds sockets, and the per-telegram
-        /// sender threads, which send to sockets and remove them.
+        /// sender threads, which send to sockets and remove them, and Dispose, which closes them.
         /// </summary>
         private readonly Object clientListLock = new Object();
 
@@ -73,13 +73,16 @@ namespace KNX_Middleware
             try
             {
                 log.Info("BusMonitor closing clients sockets");
-                foreach (Socket socket in clientList)
+                lock (clientListLock)
                 {
-                    socket.Shutdown(SocketShutdown.Both);
-                    socket.Close();
-                    socket.Dispose();
+                    foreach (Socket socket in clientList)
+                    {
+                        socket.Shutdown(SocketShutdown.Both);
+                        socket.Close();
+                        socket.Dispose();
+                    }
+                    clientList.Clear();
                 }
-                clientList.Clear();
             }
             catch(Exception e)
             {

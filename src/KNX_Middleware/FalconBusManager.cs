@@ -172,7 +172,7 @@ namespace KNX_Middleware
             log.Info("Discover Results:");
             for(int i=0; i<idx; i++) {
                 UsbConnectorParameters discoveryResult = usbConnectors[i];
-                log.Info((usbConnectors.Length + i) + ": " + discoveryResult.Name + " (" + discoveryResult.DevicePath + ")");
+                log.Info(i + ": " + discoveryResult.Name + " (" + discoveryResult.DevicePath + ")");
             }
 
             return usbConnectors;
@@ -724,7 +724,7 @@ namespace KNX_Middleware
                         ret = CallKNXDTool(KNXToolMemoryWrite, KNXDLocation, out resultBytes, default, individualAddress, 0, 0, 0, 0, writesMem, null);
                         if (!ret) {
                             log.Error("Error calling knx tool for MemoryWrite");
-                        } else if (!ByteArrayCompare(payload, resultBytes)) {
+                        } else if (resultBytes != null && !ByteArrayCompare(payload, resultBytes)) {
                             log.Error("Response to MemoryWrite payload does not match!");
                             ret = false;
                         }
@@ -1400,13 +1400,16 @@ namespace KNX_Middleware
                         process.StartInfo = start;
                         ret = process.Start();
                         
+                        // Both pipes are read before waiting, so a tool that writes more than a
+                        // pipe holds is not left blocked on it.
+                        Task<String> stderrRead = process.StandardError.ReadToEndAsync();
+                        String stdout = process.StandardOutput.ReadToEnd();
+                        String stderr = stderrRead.Result;
+
                         process.WaitForExit();
                         // Success depends on the exit code, not on Start; the value from Start is
                         // overwritten here.
                         ret = (process.ExitCode == 0);
-
-                        String stdout = process.StandardOutput.ReadToEnd();
-                        String stderr = process.StandardError.ReadToEnd();
 
                         log.Info("KnxTool output: <" + stdout + ">");
                         log.Info("KnxTool error: <" + stderr + ">");

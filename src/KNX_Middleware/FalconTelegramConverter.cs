@@ -36,21 +36,21 @@ namespace KNX_Middleware
 		// Individual Address
 		private const UInt16 DPAD_EIB_FRAMECONTROLFIELD_LPOLLFRAME = 0xF0;
 		// Transport Layer Types
-		private const UInt16 DPAD_EIB_TRANSPORTCONTROLFIELD_SERVICE_TCONNECT = 0x20;
-		private const UInt16 DPAD_EIB_TRANSPORTCONTROLFIELD_SERVICE_TDISCONNECT = 0x20;
+		private const UInt16 DPAD_EIB_TRANSPORTCONTROLFIELD_SERVICE_TCONNECT = 0x80;
+		private const UInt16 DPAD_EIB_TRANSPORTCONTROLFIELD_SERVICE_TDISCONNECT = 0x81;
 		// Application Layer Types
-		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_PHYSICALADDRESSWRITE = 0x03;
-		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_PHYSICALADDRESSREAD = 0x04;
-		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_PHYSICALADDRESSRESPONSE = 0x05;
-		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_DEVICEDESCRIPTORREAD = 0x0C;
-		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_DEVICEDESCRIPTORRESPONSE = 0x0D;
-		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_RESTART = 0x0E;
+		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_PHYSICALADDRESSWRITE = 0x0C0;
+		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_PHYSICALADDRESSREAD = 0x100;
+		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_PHYSICALADDRESSRESPONSE = 0x140;
+		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_DEVICEDESCRIPTORREAD = 0x300;
+		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_DEVICEDESCRIPTORRESPONSE = 0x340;
+		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_RESTART = 0x380;
 		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_GROUPVALUEREAD = 0x00;
 		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_GROUPVALUERESPONSE = 0x01;
 		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_GROUPVALUEWRITE = 0x02;
 		/// <summary>
-		/// Property and function property services are compared against the full 10-bit APCI. Group
-		/// services are compared against only bits 6..9.
+		/// Individual-address services and the secure service are compared against the full 10-bit
+		/// APCI. Group services are compared against only bits 6..9.
 		/// </summary>
 		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_PROPERTYVALUEREAD = 0x3D5;
 		private const UInt16 DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_PROPERTYVALUERESPONSE = 0x3D6;
@@ -162,8 +162,8 @@ namespace KNX_Middleware
 
 				//Get only the transport control field, that is, the byte after the control field and source address byte (byte 6)
 				UInt16 transportControlField = (byte)(rawPayload[6]);
-				// Dropping the two APCI bits leaves the upper six bits of byte 6.
-				transportControlField = (UInt16)((transportControlField & (0xfc)) >> 2);
+				// The whole byte is kept: in a control frame the two low bits tell connect from
+				// disconnect.
 
 				this.RawSourceAddress = sourceAddress;
 				this.SourceAddress = new Knx.Falcon.IndividualAddress(sourceAddress);
@@ -195,11 +195,17 @@ namespace KNX_Middleware
 					if (destinationAddressFlag)
 					{
 						this.Tpci = TcpiTypes.TpciUdt;
+						this.DestinationGroupAddress = new Knx.Falcon.GroupAddress(destinationAddress);
 
 						// Bits 6..9 select the group service. For example, 0x081 & 0x3C0 = 0x080,
 						// and shifted right by 6 that gives 2, a group value write.
 						UInt16 multicastValue = (UInt16)(tmpApplicationControlField & (0x3c0));
 						multicastValue >>= 6;
+						// The secure service is told by its whole 10-bit APCI.
+						if (tmpApplicationControlField == DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_SECURE)
+						{
+							multicastValue = tmpApplicationControlField;
+						}
 
 						switch ((UInt16)(multicastValue))
 						{
@@ -289,7 +295,7 @@ namespace KNX_Middleware
 				}
 
 				this.Apci = RawApci.ToString();
-				this.DestinationAddressString = DestinationIndividualAddress.ToString();
+				this.DestinationAddressString = destinationAddressFlag ? DestinationGroupAddress.ToString() : DestinationIndividualAddress.ToString();
 
 				// A cleared repeat bit marks the frame as repeated.
 				this.IsRepeated = (repeatFlag == 0) ? true : false;
@@ -297,20 +303,21 @@ namespace KNX_Middleware
 				this.SizeInBit = 0;
 
 				// With a length of 0 or 1, the 6-bit value in byte 7 is taken whatever the
-				// service. With a larger length, dataLength bytes from index 8 are copied only for
+				// service. The length counts byte 7, so with a larger length, dataLength - 1 bytes
+				// from index 8 are copied only for
 				// services that carry data, and only if the frame holds them. Otherwise Value and
 				// HexValue stay null and SizeInBit stays 0.
 				if (dataLength > 1)
 				{
 					// Payload begins at index 8
-					if (isPacketWithData && rawPayload.Length - DPAD_EIB_RAW_DATA_POS_DEFAULT < dataLength)
+					if (isPacketWithData && rawPayload.Length - DPAD_EIB_RAW_DATA_POS_DEFAULT < dataLength - 1)
 					{
 						log.Warn("Incoming frame data length " + dataLength + " exceeds frame size " + rawPayload.Length + ", skip payload");
 					}
 					else if (isPacketWithData)
 					{
-						byte[] dataArray = new byte[dataLength];
-						Array.Copy(rawPayload, DPAD_EIB_RAW_DATA_POS_DEFAULT, dataArray, 0, dataLength);
+						byte[] dataArray = new byte[dataLength - 1];
+						Array.Copy(rawPayload, DPAD_EIB_RAW_DATA_POS_DEFAULT, dataArray, 0, dataLength - 1);
 						this.Value = new Knx.Falcon.GroupValue(dataArray);
 
 						// Upper-case hex without separators. For example, bytes 0x0C 0x1A give

@@ -443,7 +443,17 @@ namespace KNX_Middleware
         public void HandleGroupValueResponseRequest(NetworkStream client, RequestTelegram request)
         {
             // Synchronous response. No callbacks needed, no ack in KNX for this telegram
-            GroupValue valueToBeSent = FalconBusManager.GetGroupValue(request.DPTMain, request.DPTSub, request.Value);
+            GroupValue valueToBeSent;
+            try
+            {
+                valueToBeSent = FalconBusManager.GetGroupValue(request.DPTMain, request.DPTSub, request.Value);
+            }
+            catch (Exception ex)
+            {
+                log.Error("Error parsing value for GroupValueResponse! " + ex.HResult + " " + ex.Message + "\nStackTrace: \n" + ex.StackTrace);
+                ResponseManager.SendSimpleResponseToClient(client, ResultCodes.ResultcodeBadParameter, request);
+                return;
+            }
             if (valueToBeSent != null)
             {
                 // Send a response to synchronously tell the requester that the request has been processed
@@ -496,9 +506,19 @@ namespace KNX_Middleware
             NetworkStream client = requestObjectInThread.clientStream;
 
             // Asynchronous response, wait for async method to send a response to the requester
-            bool propertyValueWritten = await busManager.SendPropertyValueWriteAsync(new IndividualAddress((ushort)request.IndividualAddress), (byte)request.ObjectIndex,
+            bool propertyValueWritten;
+            try
+            {
+                propertyValueWritten = await busManager.SendPropertyValueWriteAsync(new IndividualAddress((ushort)request.IndividualAddress), (byte)request.ObjectIndex,
                                                                                (byte)request.PropertyID, request.StartIndex, request.NumberOfElements,
                                                                                ConvertHexStringToByteArray(request.Value));
+            }
+            catch (Exception ex)
+            {
+                log.Error("Error parsing value for PropertyValueWrite! " + ex.HResult + " " + ex.Message + "\nStackTrace: \n" + ex.StackTrace);
+                ResponseManager.SendSimpleResponseToClient(client, ResultCodes.ResultcodeBadParameter, request);
+                return;
+            }
             if (propertyValueWritten)
             {
                 ResponseManager.SendSimpleResponseToClient(client, ResultCodes.ResultcodeOk, request);
@@ -523,8 +543,18 @@ namespace KNX_Middleware
             int notSupportedReturnCode = 128;
 
             // Asynchronous response, wait for async method to send a response to the requester
-            Knx.Falcon.FunctionPropertyResult functionPropertyCommandResult = await busManager.SendFunctionPropertyCommandAsync(new IndividualAddress((ushort)request.IndividualAddress),
+            Knx.Falcon.FunctionPropertyResult functionPropertyCommandResult;
+            try
+            {
+                functionPropertyCommandResult = await busManager.SendFunctionPropertyCommandAsync(new IndividualAddress((ushort)request.IndividualAddress),
                                                                     (byte)request.ObjectIndex, (byte)request.PropertyID, ConvertHexStringToByteArray(request.Value));
+            }
+            catch (Exception ex)
+            {
+                log.Error("Error parsing value for FunctionPropertyCommand! " + ex.HResult + " " + ex.Message + "\nStackTrace: \n" + ex.StackTrace);
+                ResponseManager.SendFunctionPropertyResponseToClient(client, ResultCodes.ResultcodeBadParameter, null, notSupportedReturnCode, request);
+                return;
+            }
 
             // function is understood if return code is different from 128
             if (functionPropertyCommandResult != null && functionPropertyCommandResult.ReturnCode != notSupportedReturnCode)
@@ -579,7 +609,16 @@ namespace KNX_Middleware
             // Value are not used.
             if (request.MemoryWrites.Count == 0)
             {
-                response = await busManager.SendMemoryWriteAsync(new IndividualAddress((ushort)request.IndividualAddress), request.StartIndex, ConvertHexStringToByteArray(request.Value));
+                try
+                {
+                    response = await busManager.SendMemoryWriteAsync(new IndividualAddress((ushort)request.IndividualAddress), request.StartIndex, ConvertHexStringToByteArray(request.Value));
+                }
+                catch (Exception ex)
+                {
+                    log.Error("Error parsing value for MemoryWrite! " + ex.HResult + " " + ex.Message + "\nStackTrace: \n" + ex.StackTrace);
+                    ResponseManager.SendSimpleResponseToClient(client, ResultCodes.ResultcodeBadParameter, request);
+                    return;
+                }
             }
             else
             {

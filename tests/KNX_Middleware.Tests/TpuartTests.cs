@@ -98,6 +98,10 @@ namespace KNX_Middleware.Tests
             Assert.Equal(ResultCodes.ResultcodeUnknownError, Simple(absent).ResultCode);
             absent.RequestType = AcpiTypes.ApciPropertyRead;
             Assert.Equal(ResultCodes.ResultcodeUnknownError, Ask(absent, ByteResponse.Parser).SimpleResponse.ResultCode);
+            // An odd number of hex digits is answered as a bad parameter.
+            absent.RequestType = AcpiTypes.ApciPropertyWrite;
+            absent.Value = "123";
+            Assert.Equal(ResultCodes.ResultcodeBadParameter, Simple(absent).ResultCode);
 
             RequestTelegram write = Request(AcpiTypes.ApciPropertyWrite);
             write.PropertyID = 201;
