@@ -15,6 +15,7 @@ namespace KNX_Middleware.Tests
             using Running knxd = Start("knxd", "-e 1.1.250 -E 1.1.240:5 " + knxdServices + " -b tpuarts:/dev/obrevioKNX");
             using Running program = StartProgram(programArguments);
             using MonitorClient monitor = new MonitorClient();
+            Assert.True(program.WaitFor("Added new client", 5000), program.Output);
 
             SimpleResponse response = Ask(new RequestTelegram { RequestType = AcpiTypes.ApciValueRead, GroupAddress = Group("1/2/3") }, SimpleResponse.Parser);
 

@@ -28,6 +28,7 @@ namespace KNX_Middleware.Tests
         {
             using TpuartService service = new TpuartService(SecureArguments("secret"));
             using MonitorClient monitor = new MonitorClient();
+            Assert.True(service.Program.WaitFor("Added new client", 5000), service.Program.Output);
 
             Assert.Equal(ResultCodes.ResultcodeOk, GroupWrite("1/2/3").ResultCode);
             Assert.Contains("groupwrite local:/tmp/eib 1/2/3", service.Program.Output);
