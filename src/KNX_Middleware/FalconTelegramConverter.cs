@@ -161,9 +161,9 @@ namespace KNX_Middleware
 				log.Info("application_control_field (datagram type) " + tmpApplicationControlField);
 
 				//Get only the transport control field, that is, the byte after the control field and source address byte (byte 6)
-				UInt16 transportControlField = (byte)(rawPayload[6]);
 				// The whole byte is kept: in a control frame the two low bits tell connect from
 				// disconnect.
+				UInt16 transportControlField = (byte)(rawPayload[6]);
 
 				this.RawSourceAddress = sourceAddress;
 				this.SourceAddress = new Knx.Falcon.IndividualAddress(sourceAddress);
@@ -304,9 +304,8 @@ namespace KNX_Middleware
 
 				// With a length of 0 or 1, the 6-bit value in byte 7 is taken whatever the
 				// service. The length counts byte 7, so with a larger length, dataLength - 1 bytes
-				// from index 8 are copied only for
-				// services that carry data, and only if the frame holds them. Otherwise Value and
-				// HexValue stay null and SizeInBit stays 0.
+				// from index 8 are copied only for services that carry data, and only if the frame
+				// holds them. Otherwise Value and HexValue stay null and SizeInBit stays 0.
 				if (dataLength > 1)
 				{
 					// Payload begins at index 8
