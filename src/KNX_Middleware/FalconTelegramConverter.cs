@@ -64,7 +64,7 @@ namespace KNX_Middleware
 		public UInt16 RawSourceAddress { get; }
 		public Knx.Falcon.IndividualAddress SourceAddress { get; }
 		public string SourceAddressString { get; }
-		public UInt16 RawDestinationAdddress { get; }
+		public UInt16 RawDestinationAddress { get; }
 		public bool DestinationAddressIsGroup { get; }
 		public Knx.Falcon.IndividualAddress DestinationIndividualAddress { get; }
 		public Knx.Falcon.GroupAddress DestinationGroupAddress { get; }
@@ -105,7 +105,7 @@ namespace KNX_Middleware
 					return;
 				}
 				//Deduct the frame type
-				frameType = (byte)(rawPayload[0]);
+				frameType = rawPayload[DPAD_EIB_RAW_CONTROLFIELD_POS_DEFAULT];
 
 				if (frameType == DPAD_EIB_FRAMECONTROLFIELD_LPOLLFRAME) //0xF0
 				{
@@ -114,41 +114,41 @@ namespace KNX_Middleware
 
 				// Get the repeat flag
 				//     payload[0] & 0x20 == 0 means repeated frame
-				repeatFlag = (rawPayload[0] & 0x20);
+				repeatFlag = (rawPayload[DPAD_EIB_RAW_CONTROLFIELD_POS_DEFAULT] & 0x20);
 				// Bit 5 of the control field, reduced to 0 or 1. IsRepeated is derived from it
 				// further down.
 				repeatFlag >>= 5;
 
 				// Get the priority flag
-				priorityFlags = (rawPayload[0] & (4 | 8)); // 12
+				priorityFlags = (rawPayload[DPAD_EIB_RAW_CONTROLFIELD_POS_DEFAULT] & (4 | 8)); // 12
 				// Bits 2 and 3 give a priority of 0..3. It is only logged.
 				priorityFlags >>= 2;
 
 				// source address from byte 1 & 2
-				sourceAddress = (rawPayload[1]);
+				sourceAddress = (rawPayload[DPAD_EIB_RAW_SOURCEADDRESSHIGH_POS_DEFAULT]);
 				// Big-endian. For bytes 0x11 0x05 the source is 0x1105 = 4357, shown as 1.1.5.
 				sourceAddress <<= 8;
-				sourceAddress += rawPayload[2];
+				sourceAddress += rawPayload[DPAD_EIB_RAW_SOURCEADDRESSLOW_POS_DEFAULT];
 
 				// destination addresss from byte 3 & 4
-				destinationAddress = rawPayload[3];
+				destinationAddress = rawPayload[DPAD_EIB_RAW_DESTINATIONADDRESSHIGH_POS_DEFAULT];
 				destinationAddress <<= 8;
-				destinationAddress += rawPayload[4];
+				destinationAddress += rawPayload[DPAD_EIB_RAW_DESTINATIONADDRESSLOW_POS_DEFAULT];
 
 				// get DAF (Destination Address Flag) flag from byte 5 bit 7
 				//    0: for individual address (UNICAST)
 				//    1: for group address (MULTICAST)
-				byte decimalMessage = rawPayload[5];
-				destinationAddressFlag = ((decimalMessage & (0x80)) >> 7) == 1 ? true : false;
+				byte networkControlField = rawPayload[DPAD_EIB_RAW_NETWORKCONTROLFIELD_POS_DEFAULT];
+				destinationAddressFlag = ((networkControlField & (0x80)) >> 7) == 1;
 
 				// get hops (routing_count) from byte 5 bit 6 and bit 5 and bit 4 ( 0x70 up to 0x10 )
-				routingCount = (decimalMessage & (0x70));
+				routingCount = (networkControlField & (0x70));
 				// Hop count from bits 4..6, range 0..7. It is only logged.
 				routingCount >>= 4;
 
 				// get remaining length (data_length) from byte 5 bits 0b0000
 				//    for a single byte telegramm with data bits 0b0001
-				dataLength = (decimalMessage & 0x0f);
+				dataLength = (networkControlField & 0x0f);
 
 				log.Info("repeat_flag " + repeatFlag + ", priority " + priorityFlags + ", destination_address_flag " +
 					destinationAddressFlag + ", routing_count " + routingCount + ", data_length " + dataLength + " sourceaddress " +
@@ -156,19 +156,19 @@ namespace KNX_Middleware
 				log.Info("daf (destination address flag) " + destinationAddressFlag);
 
 				// get APDU type
-				tmpApplicationControlField = (UInt16)((rawPayload[6] << 8) + rawPayload[7]);
+				tmpApplicationControlField = (UInt16)((rawPayload[DPAD_EIB_RAW_TRANSPORTCONTROLFIELD_POS_DEFAULT] << 8) + rawPayload[DPAD_EIB_RAW_APPLICATIONCONTROLFIELD_POS_DEFAULT]);
 				tmpApplicationControlField &= 0x3FF; //3ff
 				log.Info("application_control_field (datagram type) " + tmpApplicationControlField);
 
 				//Get only the transport control field, that is, the byte after the control field and source address byte (byte 6)
 				// The whole byte is kept: in a control frame the two low bits tell connect from
 				// disconnect.
-				UInt16 transportControlField = (byte)(rawPayload[6]);
+				UInt16 transportControlField = rawPayload[DPAD_EIB_RAW_TRANSPORTCONTROLFIELD_POS_DEFAULT];
 
 				this.RawSourceAddress = sourceAddress;
 				this.SourceAddress = new Knx.Falcon.IndividualAddress(sourceAddress);
 				this.SourceAddressString = SourceAddress.ToString();
-				this.RawDestinationAdddress = destinationAddress;
+				this.RawDestinationAddress = destinationAddress;
 				this.DestinationAddressIsGroup = destinationAddressFlag;
 
 				// Connection-control frames carry no application service. Tpci records the kind,
@@ -207,7 +207,7 @@ namespace KNX_Middleware
 							multicastValue = tmpApplicationControlField;
 						}
 
-						switch ((UInt16)(multicastValue))
+						switch (multicastValue)
 						{
 							case DPAD_EIB_APPLICATIONCONTROLFIELD_SERVICE_GROUPVALUEREAD:
 								this.RawApci = AcpiTypes.ApciValueRead;
@@ -298,7 +298,7 @@ namespace KNX_Middleware
 				this.DestinationAddressString = destinationAddressFlag ? DestinationGroupAddress.ToString() : DestinationIndividualAddress.ToString();
 
 				// A cleared repeat bit marks the frame as repeated.
-				this.IsRepeated = (repeatFlag == 0) ? true : false;
+				this.IsRepeated = (repeatFlag == 0);
 				this.IsSecure = false;
 				this.SizeInBit = 0;
 
@@ -329,7 +329,7 @@ namespace KNX_Middleware
 				{
 					// The top two bits of byte 7 belong to the APCI. For example, 0x81 gives value
 					// 0x01 with SizeInBit 6.
-					this.Value = new Knx.Falcon.GroupValue((byte)(rawPayload[7] & 0x3f), 6);
+					this.Value = new Knx.Falcon.GroupValue((byte)(rawPayload[DPAD_EIB_RAW_APPLICATIONCONTROLFIELD_POS_DEFAULT] & 0x3f), 6);
 					this.HexValue = BitConverter.ToString(Value.Value).Replace("-", string.Empty);
 					this.SizeInBit = Value.SizeInBit;
 				}
@@ -348,7 +348,7 @@ namespace KNX_Middleware
 				this.RawSourceAddress = t.SourceAddress.FullAddress;
 				this.SourceAddress = t.SourceAddress;
 				this.SourceAddressString = this.SourceAddress.ToString();
-				this.RawDestinationAdddress = t.DestinationAddress.Address;
+				this.RawDestinationAddress = t.DestinationAddress.Address;
 				this.DestinationAddressIsGroup = true; // we have here only group messages
 				this.DestinationGroupAddress = t.DestinationAddress;
 				this.DestinationAddressString = this.DestinationGroupAddress.ToString();
@@ -418,7 +418,7 @@ namespace KNX_Middleware
 				protoBufTelegram.Repeated = this.IsRepeated;
 				protoBufTelegram.Secure = this.IsSecure;
 				protoBufTelegram.SourceAddress = this.RawSourceAddress;
-				protoBufTelegram.DestinationAddress = this.RawDestinationAdddress;
+				protoBufTelegram.DestinationAddress = this.RawDestinationAddress;
 				protoBufTelegram.DestinationIsGroup = this.DestinationAddressIsGroup;
 				protoBufTelegram.SizeInBit = (UInt32)this.SizeInBit;
 				// A null Value or a null byte array both become an empty payload, so RawPayload is
