@@ -125,10 +125,10 @@ namespace KNX_Middleware
         {
             if (busManager != null)
             {
-                // GroupValueCallBack is registered once: the group value event carries read requests
+                // GroupValueCallback is registered once: the group value event carries read requests
                 // and value telegrams alike, so both kinds are forwarded to clients the same way.
                 busManager.AddBlockForStateChangedEvent(ConnectionStateCallback);
-                busManager.AddBlockForGroupValueReceivedEvent(GroupValueCallBack);
+                busManager.AddBlockForGroupValueReceivedEvent(GroupValueCallback);
             }
         }
 
@@ -137,7 +137,7 @@ namespace KNX_Middleware
             if (busManager != null)
             {
                 busManager.DeleteBlockForStateChangedEvent(ConnectionStateCallback);
-                busManager.DeleteBlockForGroupValueReceivedEvent(GroupValueCallBack);
+                busManager.DeleteBlockForGroupValueReceivedEvent(GroupValueCallback);
             }
         }
 
@@ -261,7 +261,7 @@ namespace KNX_Middleware
             telegramThread.Start(telegramConverter);
         }
 
-         public void GroupValueCallBack(object sender, GroupEventArgs args)
+         public void GroupValueCallback(object sender, GroupEventArgs args)
          {
              Thread telegramThread = new Thread(new ParameterizedThreadStart(SendTelegramToClients));
 

@@ -1134,7 +1134,7 @@ namespace KNX_Middleware
 
             // Runs only with secure enabled and an open connection. Otherwise it returns false
             // without logging.
-            if (individualAddress != null && KNXSecureIsEnabled() && KNXConnectionIsOpen() && KNXSecureIsEnabled()) {
+            if (individualAddress != null && KNXSecureIsEnabled() && KNXConnectionIsOpen()) {
                 try {
                     log.Info("Synchronizing sequence number - opening device " + individualAddress);
                     KnxDevice device = bus.OpenConnection(individualAddress);
@@ -1162,7 +1162,7 @@ namespace KNX_Middleware
             // Synchronises with all devices at once. Like the per-device overload, it needs secure
             // mode and an open connection, and returns true even when no network object was
             // obtained.
-            if (KNXSecureIsEnabled() && KNXConnectionIsOpen() && KNXSecureIsEnabled()) {
+            if (KNXSecureIsEnabled() && KNXConnectionIsOpen()) {
                 try {
                     KnxNetwork network = await bus.GetNetworkAsync();
                     if (network != null) {
